@@ -1,0 +1,104 @@
+namespace GptMate.Views;
+
+using System;
+using System.Resources;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using GptMate.Resources;
+using GptMate.ViewModels;
+using Xamarin.Forms.Internals;
+
+[XamlCompilation(XamlCompilationOptions.Compile)]
+public partial class ImagePage : ContentPage
+{
+	ImageViewModel viewModel;
+
+    public ImagePage()
+    {
+        InitializeComponent();
+
+        BindingContext = viewModel = new ImageViewModel();
+
+        ResourceManager resourcemanager = new ResourceManager(typeof(Translation));
+        Title = resourcemanager.GetString("Image_Title");
+
+        // The view model gets a callback to scroll the list, so it can move to a given item
+        // without knowing the CollectionView.
+        viewModel.setupHander(ScrollToPosition);
+
+        Init();
+    }
+
+
+    void Init()
+    {
+        if (DeviceInfo.Platform == DevicePlatform.iOS)
+        {
+            MessageToSend.WidthRequest = 300;
+        }
+
+        if (DeviceInfo.Platform == DevicePlatform.Android)
+        {
+            MessageToSend.WidthRequest =  Settings.ScreenWidth;
+        }
+
+    }
+
+    void ScrollToPosition(int position)
+    {
+        MessageListView.ScrollTo(position, -1, Xamarin.Forms.ScrollToPosition.MakeVisible, true);
+    }
+
+	async void OnSendClicked(object sender, EventArgs e)
+    {
+	    var q = MessageToSend.Text;
+		// The box is cleared before awaiting, so the prompt has been read and the user can type
+		// while the picture is made.
+		MessageToSend.Text = "";
+
+		try
+		{
+			var r = await this.viewModel.GPT_GenerateImage(q);
+		}
+		catch (Exception ex)
+		{
+
+		}
+	}
+
+	private void Entry_Focused(object sender, FocusEventArgs e)
+	{
+		if (DeviceInfo.Platform == DevicePlatform.iOS)
+		{
+            // The page moves up 300 units in 50 ms so the typing box stays above the keyboard;
+            // Entry_Unfocused moves it back to 0.
+            layout.TranslateTo(0, -300, 50);
+        }
+
+        if (DeviceInfo.Platform == DevicePlatform.Android)
+        {
+            layout.TranslateTo(0, -300, 50);
+        }
+    }
+
+
+	private void Entry_Unfocused(object sender, FocusEventArgs e)
+	{
+		if (DeviceInfo.Platform == DevicePlatform.iOS)
+		{
+            layout.TranslateTo(0, 0, 50);
+        }
+
+        if (DeviceInfo.Platform == DevicePlatform.Android)
+        {
+            layout.TranslateTo(0, 0, 50);
+        }
+    }
+
+    void ClearBtn_Clicked(object sender, EventArgs e)
+    {
+        // Setting the bound list to null clears the CollectionView shown on the page.
+        viewModel.ImageMessageList = null;
+    }
+}

@@ -1,0 +1,65 @@
+using GptMate.ViewModels;
+
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using QRCoder;
+using SkiaSharp;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Xaml;
+using System.Resources;
+using GptMate.Resources;
+
+namespace GptMate.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SettingsPage : ContentPage
+    {
+        SettingsViewModel viewModel;
+
+        public SettingsPage()
+        {
+            InitializeComponent();
+
+            BindingContext = viewModel = new SettingsViewModel();
+
+            // The title comes from the Translation resources at construction, so it follows the
+            // culture in effect when the page is built.
+            var temp = new ResourceManager(typeof(Translation));
+            Title = temp.GetString("Settings_Title");
+        }
+
+
+        void RadioButton1_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        {
+            RadioButton radioButton = sender as RadioButton;
+            // CheckedChanged also fires on the button being unchecked, so only the newly checked
+            // one switches the model.
+            if (radioButton != null && e.Value)
+            {
+                // TabIndex picks the model: the XAML sets 3 on the GPT-3.5 button and 4 on the
+                // GPT-4 button, and both buttons share this handler.
+                var index = (sender as RadioButton).TabIndex;
+                if(index == 1){
+                    viewModel.SwitchLanguage("EN");
+                }
+                if(index == 2){
+                    viewModel.SwitchLanguage("CN");
+                }
+            }
+        }
+        void RadioButton3_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        {
+            RadioButton radioButton = sender as RadioButton;
+            if (radioButton != null && e.Value)
+            {
+                var index = (sender as RadioButton).TabIndex;
+                if(index == 3){
+                    viewModel.SwitchModel("GPT-3.5");
+                }
+                if(index == 4){
+                    viewModel.SwitchModel("GPT-4");
+                }
+            }
+        }
+    }
+}

@@ -7,7 +7,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using GptMate.Resources;
 using GptMate.ViewModels;
-using Xamarin.Forms.Internals;
 
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class ImagePage : ContentPage

@@ -1,0 +1,6 @@
+namespace GptMate.Services
+{
+    public interface IAppService<T>
+    {
+    }
+}

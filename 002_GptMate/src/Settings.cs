@@ -6,6 +6,12 @@ namespace GptMate
 {
     public static class Settings
     {
+        /// <summary>
+        /// The backend and the temporary-token host; the services build every address from these.
+        /// </summary>
+        public static string BackendHost { get; set; } = "https://backend.example";
+        public static string ApiHost { get; set; } = "https://api.example";
+
         public static string TempToken { get; set; }
         /// <summary>
         /// Held only in memory for the life of the process; nothing here persists it.

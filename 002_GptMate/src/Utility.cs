@@ -58,7 +58,7 @@ namespace GptMate
         {
 
             string temptoken = "";
-            Uri requestUri = new Uri("https://api.example/user/GetTempJWT_GPT_APP");
+            Uri requestUri = new Uri(Settings.ApiHost + "/user/GetTempJWT_GPT_APP");
             try
             {
                 // A new client per call, not disposed here.

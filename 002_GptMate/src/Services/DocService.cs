@@ -49,7 +49,7 @@ namespace GptMate.Services
         {
             try
             {
-                var url = new Uri("https://backend.example/GptWeb/UploadDoc");
+                var url = new Uri(Settings.BackendHost + "/GptWeb/UploadDoc");
                 // The file must already be in FileSystem.CacheDirectory under this exact name. If
                 // it is not, ReadAllBytes throws and the catch below swallows the error.
                 string filePath = Path.Combine(FileSystem.CacheDirectory, filename);
@@ -109,7 +109,7 @@ namespace GptMate.Services
         {
 
 
-            var uri = new Uri("https://backend.example/GptWeb/GetDocList")!;
+            var uri = new Uri(Settings.BackendHost + "/GptWeb/GetDocList")!;
 
             var docList = new List<GptDocument>();
 
@@ -170,7 +170,7 @@ namespace GptMate.Services
         {
 
 
-            var uri = new Uri("https://backend.example/GptWeb/DeleteDoc")!;
+            var uri = new Uri(Settings.BackendHost + "/GptWeb/DeleteDoc")!;
 
             string result = string.Empty;
             
@@ -211,7 +211,7 @@ namespace GptMate.Services
         /// </summary>
         public async Task<string> GetDocCompletions(GptDocument doc)
         {
-            var uri = new Uri("https://backend.example/GptWeb/GetDocCompletions")!;
+            var uri = new Uri(Settings.BackendHost + "/GptWeb/GetDocCompletions")!;
 
             var docList = new List<GptDocument>();
 

@@ -46,7 +46,7 @@ namespace GptMate.Services
                   
             var s = message.Question;
 
-            var uri = new Uri("https://backend.example/GPT/GenerateImage_v2")!;
+            var uri = new Uri(Settings.BackendHost + "/GPT/GenerateImage_v2")!;
             UserModel model = new UserModel();
             model.Question = s;
             model.Userid = message.Userid;

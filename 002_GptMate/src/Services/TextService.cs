@@ -37,7 +37,7 @@ namespace GptMate.Services
         /// </summary>
         public async Task<bool> VerifyVersion(VersionModel ver)
         {
-            var uri = new Uri("https://backend.example/GPT/GptMateVerifyVersion")!;
+            var uri = new Uri(Settings.BackendHost + "/GPT/GptMateVerifyVersion")!;
 
             try
             {
@@ -79,7 +79,7 @@ namespace GptMate.Services
         public async Task<string> GetMySpecialKey()
         {
           
-            var uri = new Uri("https://backend.example/GPT/GetMySpecialKey")!;
+            var uri = new Uri(Settings.BackendHost + "/GPT/GetMySpecialKey")!;
 
             try
             {
@@ -106,7 +106,7 @@ namespace GptMate.Services
         /// </summary>
         public async Task AfterCompletion(Message message)
         {
-            var uri = new Uri("https://backend.example/GPT/AfterCompletion")!;
+            var uri = new Uri(Settings.BackendHost + "/GPT/AfterCompletion")!;
             var model = new UserModel();
 
           
@@ -191,7 +191,7 @@ namespace GptMate.Services
         /// </summary>
         public async Task<Message> ChatGetCompletion(List<Message> messages)
         {
-            var uri = new Uri("https://backend.example/GptWeb/GetChatCompletions")!;
+            var uri = new Uri(Settings.BackendHost + "/GptWeb/GetChatCompletions")!;
 
 
             Message message = new Message();
@@ -248,7 +248,7 @@ namespace GptMate.Services
         /// </summary>
         public async Task<AzureOpenAISetting> GetAzureOpenAISetting()
         {
-            var uri = new Uri("https://backend.example/GPT/GptMateGetAzureOpenAISetting")!;
+            var uri = new Uri(Settings.BackendHost + "/GPT/GptMateGetAzureOpenAISetting")!;
 
 
             AzureOpenAISetting setting = new AzureOpenAISetting();

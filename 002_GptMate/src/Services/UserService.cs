@@ -36,7 +36,7 @@ namespace GptMate.Services
         public async Task<UserModel> Login(UserModel user)
         {
      
-            var uri = new Uri("https://backend.example/gptweb/Login")!;
+            var uri = new Uri(Settings.BackendHost + "/gptweb/Login")!;
 
             try
             {
@@ -73,7 +73,7 @@ namespace GptMate.Services
         {
           
 
-            var uri = new Uri("https://backend.example/gptweb/SendCodeGetHash")!;
+            var uri = new Uri(Settings.BackendHost + "/gptweb/SendCodeGetHash")!;
 
             try
             {
@@ -102,7 +102,7 @@ namespace GptMate.Services
         public async Task<UserModel> SignUp(UserModel user)
         {
          
-            var uri = new Uri("https://backend.example/gptweb/SignUp")!;
+            var uri = new Uri(Settings.BackendHost + "/gptweb/SignUp")!;
 
             try
             {
@@ -139,7 +139,7 @@ namespace GptMate.Services
         {
            
 
-            var uri = new Uri("https://backend.example/gptweb/SendVerificationCode")!;
+            var uri = new Uri(Settings.BackendHost + "/gptweb/SendVerificationCode")!;
 
             try
             {
@@ -174,7 +174,7 @@ namespace GptMate.Services
         {
             
 
-            var uri = new Uri("https://backend.example/gptweb/ResetUserPassword")!;
+            var uri = new Uri(Settings.BackendHost + "/gptweb/ResetUserPassword")!;
 
             try
             {
@@ -208,7 +208,7 @@ namespace GptMate.Services
         {
           
 
-            var uri = new Uri("https://backend.example/gptweb/GetUserTotalAIToken")!;
+            var uri = new Uri(Settings.BackendHost + "/gptweb/GetUserTotalAIToken")!;
 
             try
             {
@@ -244,7 +244,7 @@ namespace GptMate.Services
         {
            
 
-            var uri = new Uri("https://backend.example/gptweb/DeleteAccount")!;
+            var uri = new Uri(Settings.BackendHost + "/gptweb/DeleteAccount")!;
 
             try
             {
@@ -278,7 +278,7 @@ namespace GptMate.Services
         public async Task<string> Recharge(UserModel user)
         {
  
-            var uri = new Uri("https://backend.example/gptweb/UseRenewalCode")!;
+            var uri = new Uri(Settings.BackendHost + "/gptweb/UseRenewalCode")!;
 
             try
             {

@@ -51,6 +51,108 @@ app.MapPost("/GPT/GptMateVerifyVersion", (VersionRequest version) =>
 app.MapPost("/GPT/GptMateGetAzureOpenAISetting", (HttpRequest request) =>
     Results.Json(new { endPoint = $"{request.Scheme}://{request.Host}", key = azureKey, deploymentName }));
 
+// Accounts, keyed by email (the app sends the email as Userid too). Codes are 'mailed' by
+// printing them.
+var accounts = new ConcurrentDictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
+var mailedCodes = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+// Renewal codes and their tokens; only a test's own call registers one.
+var renewalCodes = new ConcurrentDictionary<string, int>();
+
+string MailCode(string email)
+{
+    var code = RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
+    mailedCodes[email] = code;
+    Console.WriteLine($"[mail] to {email}: verification code {code}");
+    return code;
+}
+
+Account Find(User user) => accounts.TryGetValue(user.Userid ?? user.Email ?? "", out var account) ? account : null;
+var refused = new User { Id = "000" };
+
+app.MapPost("/gptweb/SendCodeGetHash", (User user) =>
+    Results.Text(Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(MailCode(user.Email)))).ToLowerInvariant()));
+
+app.MapPost("/gptweb/SignUp", (User user) =>
+{
+    var account = new Account(user.Email, user.UserName, user.Password, NewSecret().Substring(0, 8));
+    return accounts.TryAdd(user.Email, account) ? Results.Json(account.ToUser()) : Results.Json(refused);
+});
+
+app.MapPost("/gptweb/Login", (User user) =>
+    Find(user) is { } account && account.PasswordHash == user.Password ? Results.Json(account.ToUser()) : Results.Json(refused));
+
+app.MapPost("/gptweb/SendVerificationCode", (User user) =>
+{
+    if (!accounts.ContainsKey(user.Email ?? ""))
+        return Results.Text("NOT_REGISTERED");
+    MailCode(user.Email);
+    return Results.Text("SUCCESS");
+});
+
+app.MapPost("/gptweb/ResetUserPassword", (User user) =>
+{
+    if (Find(user) is not { } account || user.Code == null || !mailedCodes.TryRemove(new KeyValuePair<string, string>(user.Email, user.Code)))
+        return Results.Json(new User { Status = "Invalid code" });
+    account.PasswordHash = user.Password;
+    return Results.Json(new User { Email = user.Email, Status = "Reset successful" });
+});
+
+app.MapPost("/gptweb/GetUserTotalAIToken", (User user) => Results.Text((Find(user)?.Tokens ?? 0).ToString()));
+
+app.MapPost("/gptweb/DeleteAccount", (User user) =>
+    accounts.TryRemove(user.Userid ?? user.Email ?? "", out var account) ? Results.Json(account.ToUser()) : Results.Json(refused));
+
+// The billing stand-in: a code is good once, and only once a test has registered it.
+app.MapPost("/gptweb/UseRenewalCode", (User user) =>
+{
+    if (Find(user) is not { } account || user.RenewalCode == null || !renewalCodes.TryRemove(user.RenewalCode, out var tokens))
+        return Results.Text("FAILED");
+    return Results.Text(Interlocked.Add(ref account.Tokens, tokens).ToString());
+});
+
+app.MapPost("/test/RegisterRenewalCode", (RenewalCode renewal) =>
+{
+    renewalCodes[renewal.Code] = renewal.Tokens;
+    return Results.Ok();
+});
+
 app.Run();
 
 record VersionRequest(string VersionNumber, string BuildNumber);
+record RenewalCode(string Code, int Tokens);
+
+/// <summary>The app's UserModel, as it travels.</summary>
+class User
+{
+    public string Id { get; set; }
+    public string Userid { get; set; }
+    public string UserName { get; set; }
+    public string Email { get; set; }
+    public string Password { get; set; }
+    public string Code { get; set; }
+    public string Status { get; set; }
+    public string AgentURL { get; set; }
+    public bool IsLogin { get; set; }
+    public int TotalAIToken { get; set; }
+    public string RenewalCode { get; set; }
+    public string Question { get; set; }
+    public string Name { get; set; }
+}
+
+class Account(string email, string userName, string passwordHash, string promotionCode)
+{
+    public readonly string Id = Guid.NewGuid().ToString("N");
+    public string PasswordHash = passwordHash;
+    public int Tokens;
+
+    public User ToUser() => new()
+    {
+        Id = Id,
+        Userid = email,
+        Email = email,
+        UserName = userName,
+        AgentURL = promotionCode,
+        IsLogin = true,
+        TotalAIToken = Tokens,
+    };
+}

@@ -4,6 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -69,6 +72,18 @@ namespace GptMate.Tests
         /// <summary>What the backend printed so far.</summary>
         public List<string> Lines { get { lock (lines) return lines.ToList(); } }
 
+        /// <summary>The last code the backend 'mailed' to an address.</summary>
+        public string MailedCode(string email) =>
+            Lines.Last(l => l.StartsWith($"[mail] to {email}:")).Split(' ').Last();
+
+        /// <summary>The billing stand-in's test call: a renewal code good once for some tokens.</summary>
+        public void RegisterRenewalCode(string code, int tokens)
+        {
+            using var client = new HttpClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Utility.GetTempToken_GPT("test").Result);
+            client.PostAsJsonAsync(Url + "/test/RegisterRenewalCode", new { code, tokens }).Result.EnsureSuccessStatusCode();
+        }
+
         public void Dispose() => process.Kill(true);
     }
 
@@ -100,6 +115,21 @@ namespace GptMate.Tests
         public string StartOutput { get; }
 
         public string Do(string line) => Host.Do(line);
+
+        public string Do(params string[] lines) => string.Concat(lines.Select(Host.Do));
+
+        /// <summary>Signs up on the login page as a person does; the login page closes.</summary>
+        public string SignUp(Backend backend, string email, string password = "secret123")
+        {
+            Do("tap btnGoToSignUpFromLogin", "type edtSignUpUserName annie", "type edtSignUpEmail " + email,
+                "type edtSignUpPassword1 " + password, "type edtSignUpPassword2 " + password, "tap btnSignRequestCode");
+            return Do("type edtSignUpCode " + backend.MailedCode(email), "tap checkBoxTerms", "tap btnSign");
+        }
+
+        public string LogIn(string email, string password) =>
+            Do("type edtLoginEmail " + email, "type edtLoginPassword " + password, "tap btnLogin");
+
+        public static string NewEmail() => Guid.NewGuid().ToString("N").Substring(0, 10) + "@mail.example";
 
         public void Dispose() => Host.Dispose();
     }

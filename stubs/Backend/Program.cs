@@ -110,6 +110,68 @@ app.MapPost("/gptweb/UseRenewalCode", (User user) =>
     return Results.Text(Interlocked.Add(ref account.Tokens, tokens).ToString());
 });
 
+// What a language model would answer, computed from the conversation: the last question, and the
+// one before it when there is one.
+static string Reply(IEnumerable<(string Role, string Content)> messages)
+{
+    var questions = messages.Where(m => m.Role == "user").Select(m => m.Content ?? "").ToList();
+    var last = questions.LastOrDefault() ?? "";
+    var reply = $"You asked: \"{last}\" ({last.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length} words).";
+    return questions.Count > 1 ? reply + $" Before that you asked: \"{questions[^2]}\"." : reply;
+}
+
+// AI Tokens a request costs; GPT-4 costs more. A balance that does not cover it is refused and
+// nothing is charged.
+static int Cost(string model, int baseCost) => model == "GPT-4" ? baseCost * 3 : baseCost;
+static bool Charge(Account account, int cost)
+{
+    lock (account)
+    {
+        if (account.Tokens < cost)
+            return false;
+        account.Tokens -= cost;
+        return true;
+    }
+}
+var notCovered = Results.Text("Insufficient AI Tokens", statusCode: StatusCodes.Status402PaymentRequired);
+
+app.MapPost("/GptWeb/GetChatCompletions", (ChatRequest chat) =>
+{
+    if (!accounts.TryGetValue(chat.Userid ?? "", out var account))
+        return Results.NotFound();
+    if (!Charge(account, Cost(chat.OpenAIModelName, 5)))
+        return notCovered;
+    Console.WriteLine($"[chat] {chat.Userid} ({chat.OpenAIModelName}): {chat.Messages.Count} messages");
+    return Results.Text(Reply(chat.Messages.Select(m => (m.Role, m.Content))));
+});
+
+app.MapPost("/GPT/AfterCompletion", (User user) =>
+{
+    Console.WriteLine($"[after-completion] {user.Question}");
+    return Results.Ok();
+});
+
+// Azure OpenAI chat completions, at the endpoint, key and deployment handed out above.
+app.MapPost("/openai/deployments/{deployment}/chat/completions", (string deployment, HttpRequest request, System.Text.Json.JsonElement body) =>
+{
+    if (request.Headers["api-key"] != azureKey || deployment != deploymentName)
+        return Results.Unauthorized();
+    var messages = body.GetProperty("messages").EnumerateArray().Select(m => (
+        Role: m.GetProperty("role").GetString(),
+        Content: m.GetProperty("content") is { ValueKind: System.Text.Json.JsonValueKind.String } text ? text.GetString()
+            : string.Concat(m.GetProperty("content").EnumerateArray().Select(part => part.GetProperty("text").GetString())))).ToList();
+    Console.WriteLine("[azure] roles: " + string.Join(",", messages.Select(m => m.Role)));
+    return Results.Json(new
+    {
+        id = "chatcmpl-" + NewSecret(),
+        @object = "chat.completion",
+        created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+        model = deployment,
+        choices = new[] { new { index = 0, message = new { role = "assistant", content = Reply(messages) }, finish_reason = "stop" } },
+        usage = new { prompt_tokens = 0, completion_tokens = 0, total_tokens = 0 },
+    });
+});
+
 app.MapPost("/test/RegisterRenewalCode", (RenewalCode renewal) =>
 {
     renewalCodes[renewal.Code] = renewal.Tokens;
@@ -120,6 +182,8 @@ app.Run();
 
 record VersionRequest(string VersionNumber, string BuildNumber);
 record RenewalCode(string Code, int Tokens);
+record ChatMessage(string Role, string Content);
+record ChatRequest(string Userid, string OpenAIModelName, List<ChatMessage> Messages);
 
 /// <summary>The app's UserModel, as it travels.</summary>
 class User

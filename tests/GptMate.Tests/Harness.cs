@@ -129,6 +129,14 @@ namespace GptMate.Tests
         public string LogIn(string email, string password) =>
             Do("type edtLoginEmail " + email, "type edtLoginPassword " + password, "tap btnLogin");
 
+        /// <summary>Recharges a code good for these tokens on My Account, as a person does.</summary>
+        public string Recharge(Backend backend, int tokens)
+        {
+            var code = "RC-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            backend.RegisterRenewalCode(code, tokens);
+            return Do("tab Settings", "tap My Account", "type edtRechargeCode " + code, "tap btnRecharge", "back");
+        }
+
         public static string NewEmail() => Guid.NewGuid().ToString("N").Substring(0, 10) + "@mail.example";
 
         public void Dispose() => Host.Dispose();

@@ -203,7 +203,7 @@ namespace GptMate.ViewModels
                 {
                     // Convert.ToInt32 throws on non-numeric or out-of-range text; the catch below
                     // swallows it and shows no message.
-                    TotalTokens = Convert.ToInt32(temp);
+                    TotalTokens = Settings.CurrentUser.TotalAIToken = Convert.ToInt32(temp);
                     await Shell.Current.DisplayAlert("", Settings.IsCN ? "充值成功！" : "Recharge successful.", "OK");
                     return;
                 }

@@ -172,6 +172,41 @@ app.MapPost("/openai/deployments/{deployment}/chat/completions", (string deploym
     });
 });
 
+// What an image model would make, computed from the prompt: an 8 x 8 grid of cells coloured from
+// the prompt's SHA-256, 128 pixels square. The PNGs are kept and served below.
+static byte[] Picture(string prompt)
+{
+    var hash = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(prompt ?? ""));
+    using var bitmap = new SkiaSharp.SKBitmap(128, 128);
+    using (var canvas = new SkiaSharp.SKCanvas(bitmap))
+    {
+        var ink = new SkiaSharp.SKColor(hash[0], hash[1], hash[2]);
+        canvas.Clear(new SkiaSharp.SKColor(hash[3], hash[4], hash[5]));
+        using var paint = new SkiaSharp.SKPaint { Color = ink };
+        for (int cell = 0; cell < 64; cell++)
+            if ((hash[cell / 8 + 6] >> (cell % 8) & 1) == 1)
+                canvas.DrawRect(cell % 8 * 16, cell / 8 * 16, 16, 16, paint);
+    }
+    using var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+    return data.ToArray();
+}
+var images = new ConcurrentDictionary<string, byte[]>();
+
+app.MapPost("/GPT/GenerateImage_v2", (User user, HttpRequest request) =>
+{
+    if (!accounts.TryGetValue(user.Userid ?? "", out var account))
+        return Results.NotFound();
+    if (!Charge(account, 20))
+        return notCovered;
+    var name = NewSecret() + ".png";
+    images[name] = Picture(user.Question);
+    Console.WriteLine($"[image] {user.Userid}: {user.Question}");
+    return Results.Text($"{request.Scheme}://{request.Host}/images/{name}");
+});
+
+app.MapGet("/images/{name}", (string name) =>
+    images.TryGetValue(name, out var png) ? Results.Bytes(png, "image/png") : Results.NotFound());
+
 app.MapPost("/test/RegisterRenewalCode", (RenewalCode renewal) =>
 {
     renewalCodes[renewal.Code] = renewal.Tokens;

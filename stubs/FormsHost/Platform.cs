@@ -106,7 +106,7 @@ sealed class PlatformServices : IPlatformServices
 
     public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new(new Size(0, 0));
     public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new HttpClient().GetStreamAsync(uri, cancellationToken);
-    public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+    public IIsolatedStorageFile GetUserStoreForApplication() => new AppStore();
     public void OpenUriAction(Uri uri) => Xamarin.Essentials.Launcher.OpenAsync(uri.ToString());
     public void QuitApplication() => Environment.Exit(0);
 
@@ -122,6 +122,20 @@ sealed class PlatformServices : IPlatformServices
         protected override void EnableTimer() { }
         protected override void DisableTimer() { }
     }
+}
+
+/// <summary>The app's own storage (Forms keeps its image cache there): a folder of the host.</summary>
+sealed class AppStore : IIsolatedStorageFile
+{
+    static readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "forms-app-store")).FullName;
+    static string Full(string path) => Path.Combine(root, path);
+
+    public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+    public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+    public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+    public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+    public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => Task.FromResult<Stream>(File.Open(Full(path), mode, access));
+    public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(File.Open(Full(path), mode, access, share));
 }
 
 sealed class PhoneScreen : DeviceInfo

@@ -97,7 +97,7 @@ public partial class ImagePage : ContentPage
 
     void ClearBtn_Clicked(object sender, EventArgs e)
     {
-        // Setting the bound list to null clears the CollectionView shown on the page.
-        viewModel.ImageMessageList = null;
+        // An empty list clears the CollectionView shown on the page, and the next image is added to it.
+        viewModel.ImageMessageList = new();
     }
 }

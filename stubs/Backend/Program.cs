@@ -207,6 +207,50 @@ app.MapPost("/GPT/GenerateImage_v2", (User user, HttpRequest request) =>
 app.MapGet("/images/{name}", (string name) =>
     images.TryGetValue(name, out var png) ? Results.Bytes(png, "image/png") : Results.NotFound());
 
+// Documents: each keeps its text for its user.
+var documents = new ConcurrentDictionary<string, Document>();
+
+app.MapPost("/GptWeb/UploadDoc", async (HttpRequest request) =>
+{
+    var form = await request.ReadFormAsync();
+    var file = form.Files["file"];
+    if (file == null || !accounts.ContainsKey(form["userid"].ToString()))
+        return Results.BadRequest();
+    using var reader = new StreamReader(file.OpenReadStream());
+    var document = new Document(NewSecret(), file.FileName, form["userid"], await reader.ReadToEndAsync());
+    documents[document.DocId] = document;
+    Console.WriteLine($"[doc] {document.Userid} uploaded {document.FileName}");
+    return Results.Json(new { id = document.DocId, filename = document.FileName, bytes = file.Length });
+});
+
+app.MapPost("/GptWeb/GetDocList", (HttpRequest request) =>
+{
+    var userid = request.Headers["Userid"].ToString();
+    return Results.Json(documents.Values.Where(d => d.Userid == userid)
+        .Select(d => new { d.DocId, d.FileName, d.Userid }).OrderBy(d => d.FileName));
+});
+
+app.MapPost("/GptWeb/DeleteDoc", (DocumentRequest request) =>
+    documents.TryGetValue(request.DocId ?? "", out var document) && document.Userid == request.Userid && documents.TryRemove(document.DocId, out _)
+        ? Results.Text("SUCCESS") : Results.Text("NOT_FOUND"));
+
+// What a model would answer about a document, computed from its text and the prompt: the sentence
+// that shares the most words with the prompt.
+app.MapPost("/GptWeb/GetDocCompletions", (DocumentRequest request) =>
+{
+    if (!documents.TryGetValue(request.DocId ?? "", out var document) || document.Userid != request.Userid
+        || !accounts.TryGetValue(request.Userid, out var account))
+        return Results.NotFound();
+    if (!Charge(account, Cost(request.OpenAIModelName, 10)))
+        return notCovered;
+    static string[] Words(string text) => text.ToLowerInvariant().Split(new[] { ' ', ',', ';', ':', '?', '!', '.', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+    var asked = Words(request.Prompt ?? "").Where(w => w.Length > 2).ToHashSet();
+    var sentences = document.Text.Split(new[] { '.', '!', '?', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    var best = sentences.OrderByDescending(sentence => Words(sentence).Count(asked.Contains)).FirstOrDefault() ?? "";
+    Console.WriteLine($"[doc] {request.Userid} asked about {document.FileName} ({request.OpenAIModelName}): {request.Prompt}");
+    return Results.Text($"From {document.FileName} ({Words(document.Text).Length} words), on \"{request.Prompt}\": {best}.");
+});
+
 app.MapPost("/test/RegisterRenewalCode", (RenewalCode renewal) =>
 {
     renewalCodes[renewal.Code] = renewal.Tokens;
@@ -217,6 +261,8 @@ app.Run();
 
 record VersionRequest(string VersionNumber, string BuildNumber);
 record RenewalCode(string Code, int Tokens);
+record Document(string DocId, string FileName, string Userid, string Text);
+record DocumentRequest(string DocId, string Userid, string Prompt, string OpenAIModelName);
 record ChatMessage(string Role, string Content);
 record ChatRequest(string Userid, string OpenAIModelName, List<ChatMessage> Messages);
 

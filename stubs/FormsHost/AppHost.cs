@@ -221,7 +221,7 @@ public sealed class AppHost : IDisposable
         switch (view)
         {
             case Layout when tappable:
-                Write($"{indent}row{name}: " + string.Join(" | ", Below(view).Select(v => v is Image image ? SourceOf(image.Source) : TextOf(v)).Where(t => !string.IsNullOrEmpty(t))));
+                Write($"{indent}row{name}: " + string.Join(" | ", Below(view).Select(v => v is Image { Source: UriImageSource uri } ? uri.Uri.ToString() : TextOf(v)).Where(t => !string.IsNullOrEmpty(t))));
                 return;
             case Label label: Write($"{indent}label{name}{(tappable ? " (tap)" : "")}: {TextOf(label)}"); return;
             case Entry entry: Write($"{indent}entry{name}: \"{entry.Text}\" ({entry.Placeholder}){state}"); return;

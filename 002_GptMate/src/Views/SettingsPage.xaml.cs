@@ -36,8 +36,8 @@ namespace GptMate.Views
             // one switches the model.
             if (radioButton != null && e.Value)
             {
-                // TabIndex picks the model: the XAML sets 3 on the GPT-3.5 button and 4 on the
-                // GPT-4 button, and both buttons share this handler.
+                // TabIndex picks the language: the XAML sets 1 on the English button and 2 on the
+                // Chinese button, and both buttons share this handler.
                 var index = (sender as RadioButton).TabIndex;
                 if(index == 1){
                     viewModel.SwitchLanguage("EN");

@@ -220,7 +220,7 @@ app.MapPost("/GptWeb/UploadDoc", async (HttpRequest request) =>
     var document = new Document(NewSecret(), file.FileName, form["userid"], await reader.ReadToEndAsync());
     documents[document.DocId] = document;
     Console.WriteLine($"[doc] {document.Userid} uploaded {document.FileName}");
-    return Results.Json(new { id = document.DocId, filename = document.FileName, bytes = file.Length });
+    return Results.Json(new { id = document.DocId });
 });
 
 app.MapPost("/GptWeb/GetDocList", (HttpRequest request) =>
@@ -281,7 +281,6 @@ class User
     public int TotalAIToken { get; set; }
     public string RenewalCode { get; set; }
     public string Question { get; set; }
-    public string Name { get; set; }
 }
 
 class Account(string email, string userName, string passwordHash, string promotionCode)

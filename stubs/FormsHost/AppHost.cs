@@ -67,8 +67,6 @@ public sealed class AppHost : IDisposable
 
     public string Sleep() => Run(App.SendSleep);
 
-    public string Resume() => Run(App.SendResume);
-
     /// <summary>Runs one command line and returns what it printed.</summary>
     public string Do(string line)
     {

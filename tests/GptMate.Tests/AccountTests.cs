@@ -13,6 +13,15 @@ namespace GptMate.Tests
 
         static string Stored(string key) => SecureStorage.GetAsync(key).Result;
 
+        /// <summary>An email signed up on another run of the app.</summary>
+        string Registered()
+        {
+            var email = RunningApp.NewEmail();
+            using (var first = new RunningApp(backend))
+                first.SignUp(backend, email);
+            return email;
+        }
+
         [Fact]
         public void SignUp_WithTheMailedCode_ClosesTheLoginPageAndStoresTheUser()
         {
@@ -58,9 +67,7 @@ namespace GptMate.Tests
         [Fact]
         public void LogIn_WithTheRightPassword_ClosesTheLoginPageAndStoresTheUser()
         {
-            var email = RunningApp.NewEmail();
-            using (var first = new RunningApp(backend))
-                first.SignUp(backend, email);
+            var email = Registered();
             using var app = new RunningApp(backend);
 
             app.LogIn(email, "secret123");
@@ -73,9 +80,7 @@ namespace GptMate.Tests
         [Fact]
         public void LogIn_IsRefusedForAWrongPasswordAndAMalformedEmail()
         {
-            var email = RunningApp.NewEmail();
-            using (var first = new RunningApp(backend))
-                first.SignUp(backend, email);
+            var email = Registered();
             using var app = new RunningApp(backend);
 
             Assert.Contains("alert: Login failed.", app.LogIn(email, "wrongpass1"));
@@ -86,9 +91,7 @@ namespace GptMate.Tests
         [Fact]
         public void ForgottenPassword_TheMailedCodeSetsANewPasswordThatLogsIn()
         {
-            var email = RunningApp.NewEmail();
-            using (var first = new RunningApp(backend))
-                first.SignUp(backend, email);
+            var email = Registered();
             using var app = new RunningApp(backend);
 
             var printed = app.Do("tap btnGoToForgetPasswordFromLogin", "type edtForgetPasswordEmail " + email, "tap btnForgetPassword");
@@ -107,9 +110,7 @@ namespace GptMate.Tests
         [Fact]
         public void ForgottenPassword_IsRefusedForAnUnregisteredEmailAndAWrongCode()
         {
-            var email = RunningApp.NewEmail();
-            using (var first = new RunningApp(backend))
-                first.SignUp(backend, email);
+            var email = Registered();
             using var app = new RunningApp(backend);
 
             Assert.Contains("alert: The email is not registered.",

@@ -79,12 +79,14 @@ public sealed class AppHost : IDisposable
             case "tap": return Run(() => Tap(rest));
             case "tab": return Run(() => SwitchTab(rest));
             case "back": return Run(Back);
+            case "sleep": return Sleep();
+            case "resume": return Run(App.SendResume);
             case "pick":
                 Xamarin.Essentials.FilePicker.NextFile = rest;
                 return "";
             case "": return "";
             default:
-                return Run(() => Write("commands: show | type NAME TEXT | tap NAME-or-TEXT | tab Chat|Image|Doc|Settings | back | pick PATH"));
+                return Run(() => Write("commands: show | type NAME TEXT | tap NAME-or-TEXT | tab Chat|Image|Doc|Settings | back | pick PATH | sleep | resume"));
         }
     }
 

@@ -69,11 +69,17 @@ string MailCode(string email)
 Account Find(User user) => accounts.TryGetValue(user.Userid ?? user.Email ?? "", out var account) ? account : null;
 var refused = new User { Id = "000" };
 
+// The sign-up code is mailed only; SignUp checks it and takes it once.
 app.MapPost("/gptweb/SendCodeGetHash", (User user) =>
-    Results.Text(Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(MailCode(user.Email)))).ToLowerInvariant()));
+{
+    MailCode(user.Email);
+    return Results.Text("SUCCESS");
+});
 
 app.MapPost("/gptweb/SignUp", (User user) =>
 {
+    if (user.Code == null || !mailedCodes.TryRemove(new KeyValuePair<string, string>(user.Email, user.Code)))
+        return Results.Json(new User { Id = "000", Status = "Invalid code" });
     var account = new Account(user.Email, user.UserName, user.Password, NewSecret().Substring(0, 8));
     return accounts.TryAdd(user.Email, account) ? Results.Json(account.ToUser()) : Results.Json(refused);
 });

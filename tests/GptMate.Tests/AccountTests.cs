@@ -1,4 +1,6 @@
 using System.IO;
+using GptMate.Models;
+using GptMate.Services;
 using GptMate.Views;
 using Xamarin.Essentials;
 using Xunit;
@@ -46,6 +48,13 @@ namespace GptMate.Tests
                 "type edtSignUpPassword1 secret123", "type edtSignUpPassword2 secret123", "tap btnSignRequestCode", "tap checkBoxTerms");
             var wrong = backend.MailedCode(email) == "000000" ? "000001" : "000000";
             Assert.Contains("alert: Please check the verification code.", app.Do("type edtSignUpCode " + wrong, "tap btnSign"));
+
+            // The backend checks the code: asking for one gives nothing to guess it from, and a
+            // sign-up that leaves the app out is refused for a wrong code.
+            var other = RunningApp.NewEmail();
+            var answer = new UserService().RequestCode(new UserModel { Email = other, Userid = other }).Result;
+            Assert.NotEqual(Utility.ComputeSHA256Hash(backend.MailedCode(other)), answer);
+            Assert.Equal("000", new UserService().SignUp(new UserModel { Email = other, UserName = "annie", Password = "x", Code = wrong }).Result.Id);
 
             app.Do("type edtSignUpCode " + backend.MailedCode(email), "tap btnSign");
             using var again = new RunningApp(backend);
@@ -149,6 +158,23 @@ namespace GptMate.Tests
             Assert.False(File.Exists(Path.Combine(app.DeviceFolder, "securestorage.json")));
             Assert.IsType<LoginPage>(app.Host.ShownPage);
             Assert.Contains("alert: Login failed.", app.LogIn(email, "secret123"));
+        }
+
+        [Fact]
+        public void DeleteAccount_WhenTheBackendCannotBeReached_SaysSoAndKeepsTheUser()
+        {
+            using var down = new Backend();
+            using var app = new RunningApp(down);
+            app.SignUp(down, RunningApp.NewEmail());
+            down.Dispose();
+            app.Choices.Enqueue("Confirm");
+
+            var printed = app.Do("tab Settings", "tap Delete account");
+
+            Assert.Contains("alert: Please try again shortly.", printed);
+            Assert.DoesNotContain("deleted", printed);
+            Assert.IsType<SettingsPage>(app.Host.ShownPage);
+            Assert.Equal("TRUE", Stored("CurrentIsLogin"));
         }
     }
 }

@@ -119,6 +119,7 @@ namespace GptMate.ViewModels
             {
                 ShowLoadingModal = false;
                 EnableMainContent = true;
+                await Shell.Current.DisplayAlert("", Settings.IsCN ? "登陆失败" : "Login failed.", "OK");
             }
         }
 
@@ -193,13 +194,6 @@ namespace GptMate.ViewModels
 		{
             try
             {
-				var hashedVCode = Utility.ComputeSHA256Hash(signUpInputCode);
-				if (hashedVCode != HashedVerificationCode)
-				{
-					await Shell.Current.DisplayAlert("", Settings.IsCN ? "请检查验证码" : "Please check the verification code.", "OK");
-					return;
-				}
-
 				if (!Utility.IsValidEmail(SignUpInputEmail) || signUpInputUserName.Length < 5 || signUpInputPassword1.Length < 8 || signUpInputPassword2.Length < 8 || signUpInputPassword1 != signUpInputPassword2)
 				{
 					await Shell.Current.DisplayAlert("", Settings.IsCN ? "无效的用户名、密码或邮箱。用户名长度至少为5, 密码长度至少为8。" : "Invalid username, password, or email. Username must be at least 5 characters long, password must be at least 8 characters long.", "OK");
@@ -212,10 +206,18 @@ namespace GptMate.ViewModels
 					UserName = signUpInputUserName,
 					Email = signUpInputEmail,
 					AgentID = "",
-					Password = hashedPassword
+					Password = hashedPassword,
+					Code = signUpInputCode
 				};
 
+				// The backend checks the mailed code; the app never learns it.
 				user = await UserService.SignUp(user);
+
+				if (user.Status == "Invalid code")
+				{
+					await Shell.Current.DisplayAlert("", Settings.IsCN ? "请检查验证码" : "Please check the verification code.", "OK");
+					return;
+				}
 
 				if (user.Id == "000")
 				{
@@ -233,6 +235,7 @@ namespace GptMate.ViewModels
 			}
 			catch (Exception)
             {
+				await Shell.Current.DisplayAlert("", Settings.IsCN ? "注册失败" : "Sign-up failed.", "OK");
             }
 		}
 
@@ -272,7 +275,12 @@ namespace GptMate.ViewModels
 					Userid = signUpInputEmail,
 				};
 
-				HashedVerificationCode = await UserService.RequestCode(user);
+				if (await UserService.RequestCode(user) == null)
+				{
+					IsRequestCodeEnabled = true;
+					await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
+					return;
+				}
 
 				await Shell.Current.DisplayAlert("", Settings.IsCN ? "验证码已发到邮箱" : "The verification code has been sent to your email.", "OK");
 			}
@@ -429,6 +437,7 @@ namespace GptMate.ViewModels
 			}
 			catch (Exception)
             {
+				await Shell.Current.DisplayAlert("", Settings.IsCN ? "重设密码失败" : "Password reset failed.", "OK");
 				EnableLoginSection = true;
 				EnableSignUpSection = false;
 				EnableForgetPasswordSection = false;
@@ -456,6 +465,7 @@ namespace GptMate.ViewModels
         {
 			CountDownSeconds = 30;
 
+			_timer?.Dispose();
 			_timer = new Timer(OnTimerTick, null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
 
 		}
@@ -484,8 +494,6 @@ namespace GptMate.ViewModels
 			get => isRequestCodeEnabled;
 			set => SetProperty(ref isRequestCodeEnabled, value);
         }
-
-		public string HashedVerificationCode { get; private set; }
 
 	
 		bool showLoadingModal;

@@ -49,7 +49,13 @@ namespace GptMate.ViewModels
                 try
                 {
                     IsProcessing = true;
-                    await UserService.DeleteAccount(Settings.CurrentUser);
+                    var deleted = await UserService.DeleteAccount(Settings.CurrentUser);
+                    if (deleted == null || deleted.Id == "000")
+                    {
+                        IsProcessing = false;
+                        await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
+                        return;
+                    }
                     await Shell.Current.DisplayAlert("", Settings.IsCN ? "您的帐户已经删除" : "Your account has been deleted.", "OK");
                     Settings.CurrentUser.IsLogin = false;
                     SecureStorage.RemoveAll();

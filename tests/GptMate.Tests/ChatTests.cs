@@ -93,7 +93,24 @@ namespace GptMate.Tests
             Assert.Equal("[azure] roles: user,assistant,user", backend.Lines.Last(l => l.StartsWith("[azure]")));
 
             Settings.AzureOpenAIKey = "wrong";
-            Assert.Null(new TextService().ChatGetCompletion_old(conversation).Result.Content);
+            Assert.ThrowsAny<System.Exception>(() => new TextService().ChatGetCompletion_old(conversation).Result);
+        }
+
+        [Fact]
+        public void Ask_WhenTheBackendCannotBeReached_SaysSoAndGivesTheQuestionBack()
+        {
+            using var down = new Backend();
+            using var app = new RunningApp(down);
+            app.SignUp(down, RunningApp.NewEmail());
+            app.Recharge(down, 100);
+            down.Dispose();
+
+            var printed = app.Do("tab Chat", "type MessageToSend Hello there", "tap SendBtn");
+
+            Assert.Contains("alert: Please try again shortly.", printed);
+            Assert.Contains("editor MessageToSend: \"Hello there\"", printed);
+            Assert.Empty(Messages(app));
+            Assert.False(((TextViewModel)app.Host.ShownPage.BindingContext).IsProcessing);
         }
     }
 }

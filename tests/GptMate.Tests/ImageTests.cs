@@ -83,5 +83,29 @@ namespace GptMate.Tests
             app.Do("type MessageToSend a blue car", "tap SendBtn");
             Assert.Equal("a blue car", Assert.Single(Images(app).ImageMessageList).Question);
         }
+
+        [Fact]
+        public void GenerateAndShare_WhenTheBackendCannotBeReached_SayKeepThePromptAndDoNotCrash()
+        {
+            using var down = new Backend();
+            using var app = new RunningApp(down);
+            app.SignUp(down, RunningApp.NewEmail());
+            app.Recharge(down, 100);
+            app.Do("tab Image", "type MessageToSend a red boat", "tap SendBtn");
+            down.Dispose();
+
+            var sharedBefore = Share.LastRequest;
+            app.Choices.Enqueue("Share");
+            var printed = app.Do("tap a red boat");
+            Assert.Contains("alert: Please try again shortly.", printed);
+            Assert.DoesNotContain("unhandled", printed);
+            Assert.Same(sharedBefore, Share.LastRequest);
+
+            printed = app.Do("type MessageToSend a blue car", "tap SendBtn");
+            Assert.Contains("alert: Please try again shortly.", printed);
+            Assert.Contains("editor MessageToSend: \"a blue car\"", printed);
+            Assert.Single(Images(app).ImageMessageList);
+            Assert.False(Images(app).IsProcessing);
+        }
     }
 }

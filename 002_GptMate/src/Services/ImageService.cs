@@ -32,8 +32,9 @@ namespace GptMate.Services
 
 
         /// <summary>
-        /// Always returns a new message with a fresh id and the same question. Answer is filled
-        /// only when the backend answers with a success status and a non-empty body.
+        /// Returns a new message with a fresh id and the same question. Answer is filled only when
+        /// the backend answers with a success status and a non-empty body; an exception goes to the
+        /// caller.
         /// </summary>
         public async Task<ImageMessage> GPT_GenerateImage(ImageMessage message)
         {
@@ -78,7 +79,7 @@ namespace GptMate.Services
             }
             catch (Exception ex)
             {
-               
+                throw;
             }
             return imgMsg;
         }

@@ -130,7 +130,7 @@ namespace GptMate.Services
 
         /// <summary>
         /// Calls Azure OpenAI directly with the endpoint, key and deployment from Settings. Any
-        /// error leaves the returned Message with all fields at their defaults.
+        /// error goes to the caller.
         /// </summary>
         public async Task<Message> ChatGetCompletion_old(List<Message> messages)
         {
@@ -166,8 +166,7 @@ namespace GptMate.Services
                 completionsOptions.DeploymentName = deploy;
 
                 var response = await openAIClient.GetChatCompletionsAsync(completionsOptions);
-                // Only the first choice is used. An empty Choices list would throw and end up in
-                // the catch.
+                // Only the first choice is used. An empty Choices list would throw to the caller.
                 string completion = response.Value.Choices[0].Message.Content;
 
                 message.id = Guid.NewGuid().ToString();
@@ -178,7 +177,7 @@ namespace GptMate.Services
             }
             catch (Exception ex)
             {
-
+                throw;
             }
 
             return message;
@@ -200,8 +199,8 @@ namespace GptMate.Services
             {
                 var requestModel = new ChatCompletionRequest();
                 requestModel.OpenAIModelName = Settings.CurrentModel;
-                // Settings.CurrentUser must be non-null. Otherwise a NullReferenceException is
-                // caught and an empty Message is returned.
+                // Settings.CurrentUser must be non-null. Otherwise a NullReferenceException goes
+                // to the caller.
                 requestModel.Userid = Settings.CurrentUser.Userid;
                 requestModel.Messages = messages;
 
@@ -233,7 +232,7 @@ namespace GptMate.Services
             }
             catch (Exception ex)
             {
-              
+                throw;
             }
 
 

@@ -91,7 +91,15 @@ namespace GptMate.ViewModels
                 using (WebClient client = new WebClient())
                 {
                     // message.Answer is treated as an image URI to download for sharing.
-                    bytes = client.DownloadData(message.Answer);
+                    try
+                    {
+                        bytes = await client.DownloadDataTaskAsync(message.Answer);
+                    }
+                    catch (Exception)
+                    {
+                        await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
+                        return;
+                    }
                 }
 
                 var localFilePath = Path.Combine(FileSystem.CacheDirectory, Guid.NewGuid().ToString() + ".png");

@@ -62,7 +62,9 @@ public partial class ImagePage : ContentPage
 		}
 		catch (Exception ex)
 		{
-
+			viewModel.IsProcessing = false;
+			MessageToSend.Text = q;
+			await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
 		}
 	}
 

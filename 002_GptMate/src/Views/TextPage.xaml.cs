@@ -77,12 +77,15 @@ namespace GptMate.Views
                 // GPT
                 await viewModel.GPT(question);
 
-                // Runs only if GPT completed without throwing; any exception from either step is
-                // swallowed by the empty catch, so nothing is shown to the user.
+                // Runs only if GPT completed without throwing; a failure of either step is told
+                // to the user and the question goes back in the box.
                 await viewModel.AfterCompletion(question);
             }
             catch (Exception)
             {
+                viewModel.IsProcessing = false;
+                MessageToSend.Text = question;
+                await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
             }
 
         }

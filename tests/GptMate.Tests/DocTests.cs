@@ -64,6 +64,22 @@ namespace GptMate.Tests
 
             Assert.Equal("harbour.txt", Assert.Single(Docs(app).DocList).FileName);
             Assert.Equal(Text, File.ReadAllText(Path.Combine(FileSystem.CacheDirectory, "harbour.txt")));
+
+            var uploaded = new DocService().UploadFile("harbour.txt", Settings.CurrentUser.Userid).Result;
+            Assert.Contains(uploaded.id, new DocService().GetDocList(new GptDocument { Userid = Settings.CurrentUser.Userid }).Result.Select(d => d.DocId));
+        }
+
+        [Fact]
+        public void SelectDocument_AShorterFileOfTheSameName_ReplacesTheWholeCachedCopy()
+        {
+            using var app = WithDocument(0);
+            var shorter = Path.Combine(Directory.CreateTempSubdirectory("picked").FullName, "harbour.txt");
+            File.WriteAllText(shorter, "Boats pay ten euros.\n");
+
+            app.Do("pick " + shorter, "tap SelectDocBtn");
+
+            Assert.Equal("Boats pay ten euros.\n", File.ReadAllText(Path.Combine(FileSystem.CacheDirectory, "harbour.txt")));
+            Assert.Equal(2, Docs(app).DocList.Count);
         }
 
         [Fact]

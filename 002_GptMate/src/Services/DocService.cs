@@ -43,7 +43,8 @@ namespace GptMate.Services
 
         /// <summary>
         /// Reads the named file from the app cache directory and posts it as multipart form data,
-        /// together with the file name and the user id.
+        /// together with the file name and the user id. Returns the id the server gives the file,
+        /// or null on a failure status; an exception goes to the caller.
         /// </summary>
         public async Task<ResponseUploadFile> UploadFile(string filename, string userId)
         {
@@ -51,7 +52,7 @@ namespace GptMate.Services
             {
                 var url = new Uri(Settings.BackendHost + "/GptWeb/UploadDoc");
                 // The file must already be in FileSystem.CacheDirectory under this exact name. If
-                // it is not, ReadAllBytes throws and the catch below swallows the error.
+                // it is not, ReadAllBytes throws and the caller gets the error.
                 string filePath = Path.Combine(FileSystem.CacheDirectory, filename);
                 byte[] fileBytes = File.ReadAllBytes(filePath);
 
@@ -81,9 +82,10 @@ namespace GptMate.Services
                     var result = await res.Content.ReadAsStringAsync();
                     Console.WriteLine("File API Response: " + result);
                     // The response must be a JSON object with a string "id" property. Otherwise
-                    // GetProperty throws and control goes to the catch.
+                    // GetProperty throws and the caller gets the error.
                     var xm = JsonDocument.Parse(result).RootElement;
                     string val = xm.GetProperty("id").GetString();
+                    return new ResponseUploadFile { id = val };
                 }
                 else
                 {
@@ -95,15 +97,15 @@ namespace GptMate.Services
             }
             catch (Exception ex)
             {
-
+                throw;
             }
             return null;
         }
 
 
         /// <summary>
-        /// Posts the query model and returns the server's document list. On a failure status or any
-        /// exception it returns an empty list, never null.
+        /// Posts the query model and returns the server's document list. On a failure status it
+        /// returns an empty list, never null; an exception goes to the caller.
         /// </summary>
         public async Task<List<GptDocument>> GetDocList(GptDocument model)
         {
@@ -153,7 +155,7 @@ namespace GptMate.Services
             }
             catch (Exception ex)
             {
-
+                throw;
             }
 
             return docList;
@@ -207,7 +209,7 @@ namespace GptMate.Services
 
         /// <summary>
         /// Posts the document model and returns the raw response text. Returns null on a failure
-        /// status or an exception.
+        /// status; an exception goes to the caller.
         /// </summary>
         public async Task<string> GetDocCompletions(GptDocument doc)
         {
@@ -243,7 +245,7 @@ namespace GptMate.Services
             }
             catch (Exception ex)
             {
-
+                throw;
             }
 
             return null;

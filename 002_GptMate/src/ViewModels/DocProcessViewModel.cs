@@ -93,8 +93,9 @@ namespace GptMate.ViewModels
             }
             catch (Exception)
             {
+                await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
             }
-            // Always cleared, including after a swallowed exception.
+            // Always cleared, including after a failed request.
             IsProcessing = false;
         }
 

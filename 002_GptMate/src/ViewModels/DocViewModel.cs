@@ -68,6 +68,7 @@ namespace GptMate.ViewModels
             }
             catch (Exception)
             {
+                await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
             }
             IsProcessing = false;
         }
@@ -98,9 +99,8 @@ namespace GptMate.ViewModels
                     // the same name replaces the earlier copy.
                     var localFilePath = Path.Combine(FileSystem.CacheDirectory, filename);
 
-                    // This stream is not disposed here.
-                    var myStream = await result.OpenReadAsync();
-                    using (var localFileStream = File.OpenWrite(localFilePath))
+                    using var myStream = await result.OpenReadAsync();
+                    using (var localFileStream = File.Create(localFilePath))
                     {
                         await myStream.CopyToAsync(localFileStream);
                     }
@@ -118,6 +118,7 @@ namespace GptMate.ViewModels
             {
                 IsProcessing = false;
                 IsBusy = false;
+                await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
             }
         }
 

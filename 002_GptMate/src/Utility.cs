@@ -61,8 +61,8 @@ namespace GptMate
             Uri requestUri = new Uri(Settings.ApiHost + "/user/GetTempJWT_GPT_APP");
             try
             {
-                // A new client per call, not disposed here.
-                HttpClient client = new HttpClient();
+                // A new client per call, disposed with its response when the call ends.
+                using HttpClient client = new HttpClient();
                 var options = new JsonSerializerOptions
                 {
                     PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -78,7 +78,7 @@ namespace GptMate
                 var content = new StringContent(jsonClient, Encoding.UTF8, "application/json");
                 // Network and serialization errors land in the catch below and also yield an empty
                 // string.
-                HttpResponseMessage response = await client.PostAsync(requestUri, content);
+                using HttpResponseMessage response = await client.PostAsync(requestUri, content);
                 if (response.IsSuccessStatusCode)
                 {
                     var jsonres = await response.Content.ReadAsStringAsync();
@@ -145,7 +145,8 @@ namespace GptMate
                 // Each module becomes a 20 px square, so a 25-module matrix gives a 500 x 500
                 // bitmap.
                 int size = qrCodeData.ModuleMatrix.Count * pixelsPerModule;
-                SKBitmap qrCodeBitmap = new SKBitmap(size, size, SKColorType.Rgba8888, SKAlphaType.Premul);
+                using SKBitmap qrCodeBitmap = new SKBitmap(size, size, SKColorType.Rgba8888, SKAlphaType.Premul);
+                using SKPaint darkPaint = new SKPaint { Color = darkColor };
 
                 using (SKCanvas canvas = new SKCanvas(qrCodeBitmap))
                 {
@@ -158,7 +159,7 @@ namespace GptMate
                             if (qrCodeData.ModuleMatrix[i][j])
                             {
                                 // j is the column and i the row, so j gives x and i gives y.
-                                canvas.DrawRect(j * pixelsPerModule, i * pixelsPerModule, pixelsPerModule, pixelsPerModule, new SKPaint { Color = darkColor });
+                                canvas.DrawRect(j * pixelsPerModule, i * pixelsPerModule, pixelsPerModule, pixelsPerModule, darkPaint);
                             }
                         }
                     }

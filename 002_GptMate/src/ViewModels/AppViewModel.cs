@@ -18,20 +18,18 @@ namespace GptMate.ViewModels
         }
 
         /// <summary>
-        /// Order matters: the version check runs first and may exit the app, so settings are only
-        /// loaded for an accepted version.
+        /// Order matters: IsCN is set first so the alerts in CheckVersion use the phone's language;
+        /// the version check may exit the app, so settings are only loaded for an accepted version.
         /// </summary>
         public async void Init()
         {
-            await CheckVersion();
-            await GetAzureOpenAISetting();
-
-            // IsCN is set only after both awaits, so the alerts in CheckVersion use whatever IsCN
-            // held before.
             var culture = CultureInfo.CurrentUICulture;
 
             var cultuteName = culture.Name;
             Settings.IsCN = (cultuteName == "zh-CN");
+
+            await CheckVersion();
+            await GetAzureOpenAISetting();
 
             // Replacing the dictionary discards any cached prompt and result pairs from earlier.
             Settings.DocRequestResponseList = new Dictionary<string, Tuple<string, string>>();

@@ -24,10 +24,10 @@ namespace GptMate
             viewModel = new AppViewModel();
 
             MainPage = new AppShell();
-            MyInit();
+            ReadScreenSize();
         }
 
-        private void MyInit()
+        private void ReadScreenSize()
         {
             // Reads the display size once at startup, in pixels.
             DisplayInfo displayInfo = DeviceDisplay.MainDisplayInfo;

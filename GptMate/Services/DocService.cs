@@ -83,8 +83,8 @@ namespace GptMate.Services
                     Console.WriteLine("File API Response: " + result);
                     // The response must be a JSON object with a string "id" property. Otherwise
                     // GetProperty throws and the caller gets the error.
-                    var xm = JsonDocument.Parse(result).RootElement;
-                    string val = xm.GetProperty("id").GetString();
+                    var root = JsonDocument.Parse(result).RootElement;
+                    string val = root.GetProperty("id").GetString();
                     return new ResponseUploadFile { id = val };
                 }
                 else

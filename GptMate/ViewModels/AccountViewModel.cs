@@ -112,7 +112,7 @@ namespace GptMate.ViewModels
 
         public ICommand QRTapped
         {
-            get => qrTapped ??= new Command(ShareQRCodel);
+            get => qrTapped ??= new Command(ShareQRCode);
         }
 
         public ICommand RechargeLinkClicked
@@ -130,7 +130,7 @@ namespace GptMate.ViewModels
         /// QRImage is treated as a URI here: its content is downloaded and written to a uniquely
         /// named PNG in the cache so the share sheet gets a real file.
         /// </summary>
-        async void ShareQRCodel(object obj)
+        async void ShareQRCode(object obj)
         {
             string action = await Shell.Current.DisplayActionSheet(null, Settings.IsCN ? "取消" : "Cancel", null, new[] { Settings.IsCN ? "分享" : "Share" });
 

@@ -37,7 +37,7 @@ namespace GptMate.ViewModels
             set => SetProperty(ref messageList, value);
         }
 
-        public void setupHander(Action<int> handler)
+        public void setupHandler(Action<int> handler)
         {
             ScrollToBottomHandler = handler;
         }
@@ -72,7 +72,7 @@ namespace GptMate.ViewModels
                 temp.Add(message);
 
             ImageMessageList = temp;
-            // ScrollToBottomHandler must be set through setupHander first, or this callback throws
+            // ScrollToBottomHandler must be set through setupHandler first, or this callback throws
             // on the main thread.
             MainThread.BeginInvokeOnMainThread(() => { ScrollToBottomHandler(ImageMessageList.Count - 1); });
             // The balance is refetched even when generation returned null.

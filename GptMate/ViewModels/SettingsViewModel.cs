@@ -42,9 +42,9 @@ namespace GptMate.ViewModels
         private async void DeleteAccount(object obj)
         {
 
-            var generateResponse = await Shell.Current.DisplayActionSheet(Settings.IsCN ? "确定要永久删除帐户吗？" : "Confirm permanent account deletion?", Settings.IsCN ? "取消" : "Cancel", null, Settings.IsCN ? "确定" : "Confirm");
+            var action = await Shell.Current.DisplayActionSheet(Settings.IsCN ? "确定要永久删除帐户吗？" : "Confirm permanent account deletion?", Settings.IsCN ? "取消" : "Cancel", null, Settings.IsCN ? "确定" : "Confirm");
 
-            if(generateResponse == "确定" || generateResponse == "Confirm")
+            if(action == "确定" || action == "Confirm")
             {
                 try
                 {
@@ -153,9 +153,9 @@ namespace GptMate.ViewModels
             await Shell.Current.Navigation.PushModalAsync(page);
         }
 
-        internal async void SwitchModel(string v)
+        internal async void SwitchModel(string model)
         {
-            if (v == "GPT-3.5")
+            if (model == "GPT-3.5")
             {
                 IsGPT35 = true;
                 IsGPT4 = false;
@@ -170,9 +170,9 @@ namespace GptMate.ViewModels
             await Utility.StoreCurrentUserAsync();
         }
 
-		internal async void SwitchLanguage(string v)
+		internal async void SwitchLanguage(string language)
 		{
-			if (v == "CN")
+			if (language == "CN")
 			{
 				IsCN = true;
 				IsEN = false;

@@ -72,7 +72,7 @@ namespace GptMate.ViewModels
 
 		public Command MoreTapped { get; set; }
 
-		public void setupHander(Action<int> handler)
+		public void setupHandler(Action<int> handler)
 		{
 			ScrollToBottomHandler = handler;
 		}
@@ -133,9 +133,9 @@ namespace GptMate.ViewModels
 
         private async void messageActions(Message message)
         {
-			var generateResponse = await Shell.Current.DisplayActionSheet(null, Settings.IsCN ? "取消" : "Cancel", null, Settings.IsCN ? "分享" : "Share");
+			var action = await Shell.Current.DisplayActionSheet(null, Settings.IsCN ? "取消" : "Cancel", null, Settings.IsCN ? "分享" : "Share");
 
-			if (generateResponse == "Share" || generateResponse == "分享")
+			if (action == "Share" || action == "分享")
 			{
 
 				var request = new ShareTextRequest

@@ -24,7 +24,7 @@ public partial class ImagePage : ContentPage
 
         // The view model gets a callback to scroll the list, so it can move to a given item
         // without knowing the CollectionView.
-        viewModel.setupHander(ScrollToPosition);
+        viewModel.setupHandler(ScrollToPosition);
 
         Init();
     }
@@ -51,19 +51,19 @@ public partial class ImagePage : ContentPage
 
 	async void OnSendClicked(object sender, EventArgs e)
     {
-	    var q = MessageToSend.Text;
+	    var question = MessageToSend.Text;
 		// The box is cleared before awaiting, so the prompt has been read and the user can type
 		// while the picture is made.
 		MessageToSend.Text = "";
 
 		try
 		{
-			var r = await this.viewModel.GPT_GenerateImage(q);
+			await this.viewModel.GPT_GenerateImage(question);
 		}
 		catch (Exception ex)
 		{
 			viewModel.IsProcessing = false;
-			MessageToSend.Text = q;
+			MessageToSend.Text = question;
 			await Shell.Current.DisplayAlert("", Settings.IsCN ? "请稍后再试" : "Please try again shortly.", "OK");
 		}
 	}

@@ -24,16 +24,16 @@ namespace GptMate.Views
 
             // The title comes from the Translation resources at construction, so it follows the
             // culture in effect when the page is built.
-            var temp = new ResourceManager(typeof(Translation));
-            Title = temp.GetString("Settings_Title");
+            var resourceManager = new ResourceManager(typeof(Translation));
+            Title = resourceManager.GetString("Settings_Title");
         }
 
 
-        void RadioButton1_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        void LanguageRadioButton_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             RadioButton radioButton = sender as RadioButton;
             // CheckedChanged also fires on the button being unchecked, so only the newly checked
-            // one switches the model.
+            // one switches the language.
             if (radioButton != null && e.Value)
             {
                 // TabIndex picks the language: the XAML sets 1 on the English button and 2 on the
@@ -47,7 +47,7 @@ namespace GptMate.Views
                 }
             }
         }
-        void RadioButton3_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        void ModelRadioButton_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             RadioButton radioButton = sender as RadioButton;
             if (radioButton != null && e.Value)

@@ -23,7 +23,7 @@ namespace GptMate.Views
             Title = rm.GetString("Chat_Title");
 
             //Setup this page with view model
-            viewModel.setupHander(this.ScrollToPosition);
+            viewModel.setupHandler(this.ScrollToPosition);
 
             //Init Me
             Init();

@@ -47,13 +47,13 @@ namespace GptMate.Tests
             Assert.Contains("alert: AI Tokens exhausted.", app.Do("type MessageToSend Hello", "tap SendBtn"));
 
             app.Recharge(backend, 3);
-            app.Do("tab Settings", "tap RadioButton4", "tab Chat");
+            app.Do("tab Settings", "tap Gpt4RadioButton", "tab Chat");
             Assert.Contains("alert: Insufficient AI Tokens balance for GPT-4", app.Do("type MessageToSend Hello", "tap SendBtn"));
             Assert.Empty(Messages(app));
             Assert.DoesNotContain(backend.Lines, l => l.StartsWith($"[chat] {email}"));
 
             // GPT-3.5 passes the app's check; the backend refuses what 3 tokens do not cover.
-            app.Do("tab Settings", "tap RadioButton3", "tab Chat");
+            app.Do("tab Settings", "tap Gpt35RadioButton", "tab Chat");
             Assert.Contains("row: ChatGPT | Insufficient AI Tokens", app.Do("type MessageToSend Hello", "tap SendBtn"));
             Assert.Equal(3, Settings.CurrentUser.TotalAIToken);
         }

@@ -33,7 +33,7 @@ namespace GptMate.Tests
             app.SignUp(backend, email ?? RunningApp.NewEmail());
             if (tokens > 0)
                 app.Recharge(backend, tokens);
-            app.Do("tab Settings", "tap RadioButton3", "tab Doc", "pick " + NewFile(), "tap SelectDocBtn");
+            app.Do("tab Settings", "tap Gpt35RadioButton", "tab Doc", "pick " + NewFile(), "tap SelectDocBtn");
             return app;
         }
 
@@ -125,7 +125,7 @@ namespace GptMate.Tests
 
             app.Do("back");
             app.Recharge(backend, 20);
-            app.Do("tap RadioButton4", "tab Doc");
+            app.Do("tap Gpt4RadioButton", "tab Doc");
             Assert.Contains("alert: Not enough AI Tokens for GPT-4.", Process(app));
             Assert.DoesNotContain(backend.Lines, l => l.StartsWith($"[doc] {email} asked"));
         }

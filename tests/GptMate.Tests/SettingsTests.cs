@@ -27,14 +27,14 @@ namespace GptMate.Tests
             app.SignUp(backend, email);
             app.Recharge(backend, 100);
 
-            app.Do("tap RadioButton3");
+            app.Do("tap Gpt35RadioButton");
             Assert.Equal("GPT-3.5", Stored("CurrentModel"));
             app.Do("tab Chat", "type MessageToSend Hello", "tap SendBtn");
             Assert.Contains($"[chat] {email} (GPT-3.5): 1 messages", backend.Lines);
 
             using var restarted = new RunningApp(backend, app.DeviceFolder);
-            Assert.Contains("radio RadioButton3: (x)", restarted.Do("tab Settings"));
-            restarted.Do("tap RadioButton4");
+            Assert.Contains("radio Gpt35RadioButton: (x)", restarted.Do("tab Settings"));
+            restarted.Do("tap Gpt4RadioButton");
             Assert.Equal("GPT-4", Stored("CurrentModel"));
         }
 
@@ -43,15 +43,15 @@ namespace GptMate.Tests
         {
             using var app = new RunningApp(backend);
             app.SignUp(backend, RunningApp.NewEmail());
-            Assert.Contains("radio RadioButton1: (x)", app.Do("tab Settings"));
+            Assert.Contains("radio EnglishRadioButton: (x)", app.Do("tab Settings"));
 
-            app.Do("tap RadioButton2");
+            app.Do("tap ChineseRadioButton");
             Assert.Equal("CN", Stored("CurrentLanguage"));
 
             using var restarted = new RunningApp(backend, app.DeviceFolder);
             var printed = restarted.Do("tab Settings");
-            Assert.Contains("radio RadioButton2: (x)", printed);
-            Assert.Contains("radio RadioButton1: ( )", printed);
+            Assert.Contains("radio ChineseRadioButton: (x)", printed);
+            Assert.Contains("radio EnglishRadioButton: ( )", printed);
         }
 
         [Fact]

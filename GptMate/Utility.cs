@@ -56,8 +56,6 @@ namespace GptMate
         /// </summary>
         public async static Task<string> GetTempToken_GPT(string name)
         {
-
-            string temptoken = "";
             Uri requestUri = new Uri(Settings.ApiHost + "/user/GetTempJWT_GPT_APP");
             try
             {
@@ -81,8 +79,7 @@ namespace GptMate
                 using HttpResponseMessage response = await client.PostAsync(requestUri, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    var jsonres = await response.Content.ReadAsStringAsync();
-                    temptoken = jsonres;
+                    var temptoken = await response.Content.ReadAsStringAsync();
                     if (temptoken != "")
                         return temptoken;
                 }
@@ -91,7 +88,7 @@ namespace GptMate
             {
 
             }
-            return await Task.FromResult("");
+            return "";
         }
 
         /// <summary>
@@ -108,7 +105,7 @@ namespace GptMate
             Settings.CurrentUser.Email = await SecureStorage.GetAsync("CurrentEmail") ?? "";
             Settings.CurrentUser.Status = await SecureStorage.GetAsync("CurrentStatus") ?? "";
             Settings.CurrentUser.AgentURL = await SecureStorage.GetAsync("CurrentAgentURL") ?? "";
-            Settings.CurrentUser.IsLogin = ((await SecureStorage.GetAsync("CurrentIsLogin") ?? "") == "TRUE")?true:false;
+            Settings.CurrentUser.IsLogin = (await SecureStorage.GetAsync("CurrentIsLogin") ?? "") == "TRUE";
             Settings.CurrentModel = await SecureStorage.GetAsync("CurrentModel") ?? "";
             Settings.CurrentLanguage = await SecureStorage.GetAsync("CurrentLanguage") ?? "";
         }
@@ -138,10 +135,9 @@ namespace GptMate
             int pixelsPerModule = 20; // Adjust the pixel size per module as needed
             SKColor darkColor = SKColors.Black; // Change the color to black
             SKColor lightColor = SKColors.White; // Change the color to white
-            string text = url;
             using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
             {
-                QRCodeData qrCodeData = qrGenerator.CreateQrCode(text, QRCodeGenerator.ECCLevel.L);
+                QRCodeData qrCodeData = qrGenerator.CreateQrCode(url, QRCodeGenerator.ECCLevel.L);
                 // Each module becomes a 20 px square, so a 25-module matrix gives a 500 x 500
                 // bitmap.
                 int size = qrCodeData.ModuleMatrix.Count * pixelsPerModule;

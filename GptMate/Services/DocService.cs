@@ -143,9 +143,7 @@ namespace GptMate.Services
                     // that null is returned despite the "!" operator.
                     var rtnModel = System.Text.Json.JsonSerializer.Deserialize<List<GptDocument>>(data, serializerOptions)!;
 
-                    var asd = await Task.FromResult(rtnModel);
-
-                    return asd;
+                    return rtnModel;
 
 
                 }
@@ -214,8 +212,6 @@ namespace GptMate.Services
         public async Task<string> GetDocCompletions(GptDocument doc)
         {
             var uri = new Uri(Settings.BackendHost + "/GptWeb/GetDocCompletions")!;
-
-            var docList = new List<GptDocument>();
 
             try
             {

@@ -44,12 +44,10 @@ namespace GptMate.Services
                 Question = message.Question
             };
 
-                  
-            var s = message.Question;
 
             var uri = new Uri(Settings.BackendHost + "/GPT/GenerateImage_v2")!;
             UserModel model = new UserModel();
-            model.Question = s;
+            model.Question = message.Question;
             model.Userid = message.Userid;
             // When Settings.DeviceUID is null, an empty string is sent, so Name is never null in
             // the request.
@@ -67,8 +65,7 @@ namespace GptMate.Services
                 var response = await client.PostAsync(uri, httpContent);
                 if (response.IsSuccessStatusCode)
                 {
-                    var v = await response.Content.ReadAsStringAsync();
-                    string data = v;
+                    var data = await response.Content.ReadAsStringAsync();
                     if (data != "")
                     {
                         // The raw body is stored as it is; no JSON parsing is done on the image

@@ -52,13 +52,10 @@ namespace GptMate.Services
                 var response = await client.PostAsync(uri, httpContent);
                 if (response.IsSuccessStatusCode)
                 {
-                    var v = await response.Content.ReadAsStringAsync();
-                    string data = v;
+                    var data = await response.Content.ReadAsStringAsync();
                     if (data != "")
                     {
-                        bool b1 = data == "AVAILABLE" ? true : false;
-                        var asd = await Task.FromResult(b1);
-                        return asd;
+                        return data == "AVAILABLE";
                     }
                 }
             }
@@ -67,8 +64,7 @@ namespace GptMate.Services
               
             }
 
-            var rt = await Task.FromResult(false);
-            return rt;
+            return false;
         }
 
 
@@ -87,9 +83,7 @@ namespace GptMate.Services
                 var response = await client.GetAsync(uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var v = await response.Content.ReadAsStringAsync();
-                    string data = v;
-                    return data;
+                    return await response.Content.ReadAsStringAsync();
                 }
             }
             catch (Exception ex)
@@ -266,8 +260,7 @@ namespace GptMate.Services
                 var response = await client.PostAsync(uri, httpContent);
                 if (response.IsSuccessStatusCode)
                 {
-                    var v = await response.Content.ReadAsStringAsync();
-                    string data = v;
+                    var data = await response.Content.ReadAsStringAsync();
                     if (data != "")
                     {
                         // Only the three fields are copied, into a new object. A body of "null"

@@ -38,8 +38,7 @@ namespace GptMate.ViewModels
         /// </summary>
         async void PrepareQR()
         {
-            var result = await Utility.GenerateQRCodeImage(PromoteUrl);
-            QRImage = result.ToString();
+            QRImage = await Utility.GenerateQRCodeImage(PromoteUrl);
         }
 
         public bool IsProcessing

@@ -23,10 +23,7 @@ namespace GptMate.ViewModels
         /// </summary>
         public async void Init()
         {
-            var culture = CultureInfo.CurrentUICulture;
-
-            var cultuteName = culture.Name;
-            Settings.IsCN = (cultuteName == "zh-CN");
+            Settings.IsCN = CultureInfo.CurrentUICulture.Name == "zh-CN";
 
             await CheckVersion();
             await GetAzureOpenAISetting();
@@ -63,9 +60,7 @@ namespace GptMate.ViewModels
                     BuildNumber = AppInfo.BuildString
                 });
 
-                string downloadUrl = string.Empty;
-
-                downloadUrl = "https://download.example/gptmate_cn.apk";
+                string downloadUrl = "https://download.example/gptmate_cn.apk";
 
                 // An outdated version opens the download page and then ends the process.
                 if (!isOK)

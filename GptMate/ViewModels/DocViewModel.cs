@@ -105,7 +105,7 @@ namespace GptMate.ViewModels
                         await myStream.CopyToAsync(localFileStream);
                     }
                     var userId = Settings.CurrentUser.Userid;
-                    var temp = await DocService.UploadFile(filename, userId);
+                    await DocService.UploadFile(filename, userId);
 
                     // Reload is not awaited, so IsProcessing is cleared below before the list
                     // actually refreshes.

@@ -60,7 +60,7 @@ namespace GptMate.ViewModels
 
             // A new list is built and assigned so SetProperty sees a different reference and
             // raises PropertyChanged; changing the list in place would not.
-            var temp = new List<ImageMessage>((ImageMessageList).ToList());
+            var temp = ImageMessageList.ToList();
             var message = new ImageMessage();
 
             message.Userid = Settings.CurrentUser.Userid;

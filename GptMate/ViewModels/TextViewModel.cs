@@ -45,10 +45,9 @@ namespace GptMate.ViewModels
 		private async void GetUserTotalAIToken()
 		{
 			var user = Settings.CurrentUser;
-			var user2 = Settings.CurrentUser;
 			var response = await UserService.GetUserTotalAIToken(user);
 
-			user2.TotalAIToken = response;
+			user.TotalAIToken = response;
 			await Utility.StoreCurrentUserAsync();
 		}
 

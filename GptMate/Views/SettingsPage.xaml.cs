@@ -38,7 +38,7 @@ namespace GptMate.Views
             {
                 // TabIndex picks the language: the XAML sets 1 on the English button and 2 on the
                 // Chinese button, and both buttons share this handler.
-                var index = (sender as RadioButton).TabIndex;
+                var index = radioButton.TabIndex;
                 if(index == 1){
                     viewModel.SwitchLanguage("EN");
                 }
@@ -52,7 +52,7 @@ namespace GptMate.Views
             RadioButton radioButton = sender as RadioButton;
             if (radioButton != null && e.Value)
             {
-                var index = (sender as RadioButton).TabIndex;
+                var index = radioButton.TabIndex;
                 if(index == 3){
                     viewModel.SwitchModel("GPT-3.5");
                 }
